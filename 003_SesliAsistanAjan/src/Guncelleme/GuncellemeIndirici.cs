@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using SesliAsistan.Protocol.Sozlesme;
 
 namespace SesliAsistan.Ajan.Guncelleme;
 
