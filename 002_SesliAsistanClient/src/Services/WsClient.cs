@@ -131,7 +131,7 @@ public sealed class WsClient : IDisposable
     public Task ResetAsync(string sessionId) => SendAsync(new ResetRequest { SessionId = sessionId });
 
     public Task PttAsync(string sessionId, bool down) =>
-        SendAsync(new PttSignal { SessionId = sessionId, State = down ? "down" : "up" });
+        SendAsync(new PttSignal { SessionId = sessionId, State = down ? "held" : "released" });
 
     /// <summary>Wav veriyi sunucuya yollar ve metni bekler.</summary>
     public async Task<string> TranscribeAsync(byte[] wav, string language, CancellationToken cancellationToken)

@@ -421,6 +421,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             InputText = string.IsNullOrWhiteSpace(InputText) ? text : InputText.TrimEnd() + " " + text;
             SonSesMetni = text;
             MicHint = "Metin kaydetmek için mikrofona basın";
+            if (Settings.AutoSend && SendCommand.CanExecute(null))
+                _ = SendInputAsync(fromVoice: true);
         }
         catch (SpeechException ex)
         {
@@ -439,7 +441,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         }
     }
 
-    Task SendInputAsync() { var text = InputText.Trim(); if (text.Length == 0) return Task.CompletedTask; InputText = string.Empty; return SendTextAsync(text, fromVoice: false); }
+    Task SendInputAsync(bool fromVoice = false) { var text = InputText.Trim(); if (text.Length == 0) return Task.CompletedTask; InputText = string.Empty; return SendTextAsync(text, fromVoice); }
 
     async Task SendTextAsync(string text, bool fromVoice)
     {
