@@ -153,9 +153,14 @@ public sealed class ClientTests : IDisposable
     }
 
     [Fact]
-    public async Task BaglantiKoparsaDuzeltmeAsilMetniDondurur()
+    public async Task DuzeltmeHataAlirsaYaDaBaglantiKoparsaAsilMetniDondurur()
     {
         var soket = await BaglanAsync();
+
+        var reddedilen = _istemci.CorrectAsync("ilk metin", "", CancellationToken.None);
+        var ilk = await BekleAsync<CorrectRequest>(soket);
+        await GonderAsync(soket, new ErrorMessage { RequestId = ilk.RequestId, Message = "Düzeltme yapılamadı." });
+        Assert.Equal("ilk metin", await reddedilen.WaitAsync(Sure));
 
         var duzeltme = _istemci.CorrectAsync("asıl metin", "a => b", CancellationToken.None);
         Assert.Equal("a => b", (await BekleAsync<CorrectRequest>(soket)).Sozluk);
@@ -178,6 +183,18 @@ public sealed class ClientTests : IDisposable
         Assert.Equal("Bağlantı anahtarı geçersiz.", await koptu.Task.WaitAsync(Sure));
         await Task.Delay(TimeSpan.FromSeconds(3));
         Assert.False(_baglantilar.Peek().Task.IsCompleted);
+    }
+
+    [Fact]
+    public void OkunamayanAyarDosyasiVarsayilanlarlaEzilmez()
+    {
+        var yol = Path.Combine(ClientSettings.Directory, "settings.json");
+        Directory.CreateDirectory(ClientSettings.Directory);
+        const string icerik = """{ "CihazId": "cihaz-9", "MaxRecordSeconds": "altmış" }""";
+        File.WriteAllText(yol, icerik);
+
+        Assert.False(string.IsNullOrEmpty(ClientSettings.Load().CihazId));
+        Assert.Equal(icerik, File.ReadAllText(yol));
     }
 
     [Fact]

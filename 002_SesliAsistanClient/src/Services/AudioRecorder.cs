@@ -57,7 +57,7 @@ public sealed class AudioRecorder : IDisposable
             _pcm = new MemoryStream();
         _waveIn = new WaveIn
         {
-            DeviceNumber = deviceIndex < 0 ? 0 : deviceIndex,
+            DeviceNumber = deviceIndex < 0 ? -1 : deviceIndex,
             WaveFormat = Format,
             BufferMilliseconds = 50
         };

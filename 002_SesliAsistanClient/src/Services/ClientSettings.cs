@@ -137,15 +137,15 @@ public sealed class ClientSettings
         {
             // Bozuk ayar dosyası uygulamanın açılmasını engellememeli.
         }
-        // Reached when the file is missing, null or unreadable; any broken file is later
-        // overwritten by the next Save.
+        // Reached when the file is missing, null or unreadable; a file that exists but could not be
+        // read is not written over here, only by a later explicit Save.
         var yeni = new ClientSettings();
-        yeni.CihazKimliginiSabitle();
+        yeni.CihazKimliginiSabitle(kaydet: !File.Exists(FilePath));
         return yeni;
     }
 
-    /// <summary>Cihaz kimliği yoksa bir kez üretir ve kaydeder.</summary>
-    private void CihazKimliginiSabitle()
+    /// <summary>Cihaz kimliği yoksa bir kez üretir ve istenirse kaydeder.</summary>
+    private void CihazKimliginiSabitle(bool kaydet = true)
     {
         if (!string.IsNullOrWhiteSpace(CihazId))
         {
@@ -153,9 +153,10 @@ public sealed class ClientSettings
         }
         // Takes the first 12 hex characters of a dashless GUID.
         CihazId = Guid.NewGuid().ToString("N")[..12];
-        // A failed save is ignored; the ID then lives only in memory and a new one is made on the
-        // next start.
-        try { Save(); } catch { }
+        // A failed or skipped save leaves the ID only in memory and a new one is made on the next
+        // start.
+        if (kaydet)
+            try { Save(); } catch { }
     }
 
     public void Save()

@@ -321,10 +321,10 @@ public sealed class WsClient : IDisposable
                         correctionWaiter.TrySetResult(corrected.Text);
                     break;
                 case ErrorMessage error:
-                    // Only transcription waiters are failed by id; an error for a correction goes
-                    // to ErrorReceived and the correction waits until it is cancelled or the
-                    // connection drops.
-                    if (error.RequestId is not null && _pendingTranscripts.TryRemove(error.RequestId, out var failed))
+                    // Transcription and correction waiters are failed by id; any other error goes
+                    // to ErrorReceived.
+                    if (error.RequestId is not null && (_pendingTranscripts.TryRemove(error.RequestId, out var failed)
+                        || _pendingCorrections.TryRemove(error.RequestId, out failed)))
                         failed.TrySetException(new InvalidOperationException(error.Message));
                     else
                         ErrorReceived?.Invoke(error);
