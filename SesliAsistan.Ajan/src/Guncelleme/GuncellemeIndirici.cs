@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
 namespace SesliAsistan.Ajan.Guncelleme;
@@ -15,7 +14,7 @@ public sealed class GuncellemeIndirici
     /// </summary>
     private static readonly HttpClient Ortak = new() { Timeout = TimeSpan.FromMinutes(30) };
 
-    private string _klasor;
+    private readonly string _klasor;
 
     private readonly HttpClient _http;
 
@@ -63,8 +62,8 @@ public sealed class GuncellemeIndirici
         }
 
         Directory.CreateDirectory(_klasor);
-        string hedef = Yol(paket);
-        string yarim = (hedef ?? "") + ".part";
+        var hedef = Yol(paket);
+        var yarim = hedef + ".part";
         using var ct = CancellationTokenSource.CreateLinkedTokenSource(iptal);
         // The silence timer starts here, so connecting and receiving the headers must also finish
         // within SessizlikSiniri.
@@ -73,41 +72,27 @@ public sealed class GuncellemeIndirici
         {
             // Headers-only completion streams the body instead of buffering it, which the size and
             // silence checks rely on.
-            using (HttpResponseMessage cevap = await _http.GetAsync(paket.Adres, HttpCompletionOption.ResponseHeadersRead, ct.Token))
+            using (var cevap = await _http.GetAsync(paket.Adres, HttpCompletionOption.ResponseHeadersRead, ct.Token))
             {
                 cevap.EnsureSuccessStatusCode();
-                Stream stream = await cevap.Content.ReadAsStreamAsync(ct.Token);
-                try
+                await using var stream = await cevap.Content.ReadAsStreamAsync(ct.Token);
+                await using var cikis = File.Create(yarim);
+                var tampon = new byte[65536];
+                long alinan = 0;
+                int okunan;
+                while ((okunan = await stream.ReadAsync(tampon.AsMemory(), ct.Token)) > 0)
                 {
-                    FileStream cikis = File.Create(yarim);
-                    try
+                    // Each received chunk restarts the silence timer, so a slow but steady
+                    // download is never cut by it.
+                    ct.CancelAfter(SessizlikSiniri);
+                    alinan += okunan;
+                    // The check runs before the chunk is written, so the partial file
+                    // never grows past the announced size.
+                    if (alinan > paket.Boyut)
                     {
-                        byte[] tampon = new byte[65536];
-                        long alinan = 0L;
-                        int okunan;
-                        while ((okunan = await stream.ReadAsync(tampon.AsMemory<byte>(), ct.Token)) > 0)
-                        {
-                            // Each received chunk restarts the silence timer, so a slow but steady
-                            // download is never cut by it.
-                            ct.CancelAfter(SessizlikSiniri);
-                            alinan += okunan;
-                            // The check runs before the chunk is written, so the partial file
-                            // never grows past the announced size.
-                            if (alinan > paket.Boyut)
-                            {
-                                throw new InvalidDataException("İndirilen dosya bildiridekinden büyük.");
-                            }
-                            await cikis.WriteAsync(tampon.AsMemory(0, okunan), iptal);
-                        }
+                        throw new InvalidDataException("İndirilen dosya bildiridekinden büyük.");
                     }
-                    finally
-                    {
-                        await cikis.DisposeAsync();
-                    }
-                }
-                finally
-                {
-                    await stream.DisposeAsync();
+                    await cikis.WriteAsync(tampon.AsMemory(0, okunan), iptal);
                 }
             }
         }
@@ -130,7 +115,7 @@ public sealed class GuncellemeIndirici
         File.Move(yarim, hedef, overwrite: true);
         // Everything else in the folder is removed, including other builds, their .part files and
         // subfolders, so the folder must hold nothing but these downloads.
-        foreach (string oge in Directory.EnumerateFileSystemEntries(_klasor))
+        foreach (var oge in Directory.EnumerateFileSystemEntries(_klasor))
         {
             // The comparison ignores case so a differently cased spelling of the target path is
             // still kept.
@@ -167,17 +152,10 @@ public sealed class GuncellemeIndirici
         {
             return false;
         }
-        FileStream akis = File.OpenRead(yol);
-        try
-        {
-            byte[] ozet = await SHA256.HashDataAsync(akis, iptal);
-            // The hash is compared as lowercase hex with ordinal equality, so the announced Sha256
-            // must be lowercase to match.
-            return string.Equals(Convert.ToHexStringLower(ozet), paket.Sha256, StringComparison.Ordinal);
-        }
-        finally
-        {
-            await akis.DisposeAsync();
-        }
+        await using var akis = File.OpenRead(yol);
+        var ozet = await SHA256.HashDataAsync(akis, iptal);
+        // The hash is compared as lowercase hex with ordinal equality, so the announced Sha256
+        // must be lowercase to match.
+        return string.Equals(Convert.ToHexStringLower(ozet), paket.Sha256, StringComparison.Ordinal);
     }
 }
