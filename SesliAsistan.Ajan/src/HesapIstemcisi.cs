@@ -46,14 +46,14 @@ public sealed class HesapIstemcisi
     {
         get
         {
-            var c = Environment.GetEnvironmentVariable("OFIS_ASISTAN_HESAP_ADRESI");
-            var t = string.IsNullOrWhiteSpace(c) ? VarsayilanAdres : c.Trim();
-            return new Uri(t.EndsWith('/') ? t : t + "/");
+            var ayar = Environment.GetEnvironmentVariable("OFIS_ASISTAN_HESAP_ADRESI");
+            var adres = string.IsNullOrWhiteSpace(ayar) ? VarsayilanAdres : ayar.Trim();
+            return new Uri(adres.EndsWith('/') ? adres : adres + "/");
         }
     }
 
     public HesapIstemcisi(HttpClient http) => Http = http;
-    static private HttpClient YeniHttp() => new () { BaseAddress = Adres, Timeout = TimeSpan.FromSeconds(30) };
+    private static HttpClient YeniHttp() => new () { BaseAddress = Adres, Timeout = TimeSpan.FromSeconds(30) };
 
     public HesapIstemcisi() : this(YeniHttp()) { }
 
@@ -132,12 +132,12 @@ public sealed class HesapIstemcisi
             Content = JsonContent.Create(govde, options: Json),
         };
         using var cevap = await GonderAsync(istek, iptal);
-        var ok = await OkuAsync<OturumCevabi>(cevap, iptal);
+        var oturum = await OkuAsync<OturumCevabi>(cevap, iptal);
         // A success status alone is not enough; a reply missing the token or account is reported
         // as code 0.
-        if (string.IsNullOrWhiteSpace(ok.Token) || ok.Hesap is null)
+        if (string.IsNullOrWhiteSpace(oturum.Token) || oturum.Hesap is null)
             throw new HesapHatasi(0, "Sunucudan beklenmeyen bir cevap geldi. Biraz sonra tekrar deneyin.");
-        return (ok.Token, ok.Hesap);
+        return (oturum.Token, oturum.Hesap);
     }
 
     private async Task<HttpResponseMessage> GonderAsync(HttpRequestMessage istek, CancellationToken iptal)
@@ -146,7 +146,7 @@ public sealed class HesapIstemcisi
         {
             return await Http.SendAsync(istek, iptal);
         }
-        catch (Exception d) when (d is HttpRequestException or TaskCanceledException && !iptal.IsCancellationRequested)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !iptal.IsCancellationRequested)
         {
             throw new HesapHatasi(0, "Sunucuya ulaşılamadı. İnternet bağlantısını kontrol edip tekrar deneyin.");
         }

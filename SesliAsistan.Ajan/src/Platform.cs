@@ -129,17 +129,17 @@ public static class Platform
             ?? throw new InvalidOperationException("WScript.Shell bulunamadı; kısayol oluşturulamadı."));
         try
         {
-            var yol = kabuk!.GetType().InvokeMember("CreateShortcut",
+            var kisayol = kabuk!.GetType().InvokeMember("CreateShortcut",
                 System.Reflection.BindingFlags.InvokeMethod, null, kabuk, new object[] { kisayolYol })!;
-            var turTanimlayicisi = yol.GetType();
+            var turTanimlayicisi = kisayol.GetType();
             turTanimlayicisi.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty,
-                null, yol, new object[] { hedef });
+                null, kisayol, new object[] { hedef });
             turTanimlayicisi.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty,
-                null, yol, new object[] { Directory.Exists(hedef) ? hedef : Path.GetDirectoryName(hedef)! });
+                null, kisayol, new object[] { Directory.Exists(hedef) ? hedef : Path.GetDirectoryName(hedef)! });
             turTanimlayicisi.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty,
-                null, yol, new object[] { "Ofis asistanının hazırladığı dosya" });
+                null, kisayol, new object[] { "Ofis asistanının hazırladığı dosya" });
             turTanimlayicisi.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod,
-                null, yol, Array.Empty<object>());
+                null, kisayol, Array.Empty<object>());
         }
         finally { System.Runtime.InteropServices.Marshal.FinalReleaseComObject(kabuk!); }
 

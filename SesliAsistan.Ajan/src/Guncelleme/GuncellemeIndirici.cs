@@ -64,27 +64,27 @@ public sealed class GuncellemeIndirici
         Directory.CreateDirectory(_klasor);
         var hedef = Yol(paket);
         var yarim = hedef + ".part";
-        using var ct = CancellationTokenSource.CreateLinkedTokenSource(iptal);
+        using var sessizlik = CancellationTokenSource.CreateLinkedTokenSource(iptal);
         // The silence timer starts here, so connecting and receiving the headers must also finish
         // within SessizlikSiniri.
-        ct.CancelAfter(SessizlikSiniri);
+        sessizlik.CancelAfter(SessizlikSiniri);
         try
         {
             // Headers-only completion streams the body instead of buffering it, which the size and
             // silence checks rely on.
-            using (var cevap = await _http.GetAsync(paket.Adres, HttpCompletionOption.ResponseHeadersRead, ct.Token))
+            using (var cevap = await _http.GetAsync(paket.Adres, HttpCompletionOption.ResponseHeadersRead, sessizlik.Token))
             {
                 cevap.EnsureSuccessStatusCode();
-                await using var stream = await cevap.Content.ReadAsStreamAsync(ct.Token);
+                await using var stream = await cevap.Content.ReadAsStreamAsync(sessizlik.Token);
                 await using var cikis = File.Create(yarim);
                 var tampon = new byte[65536];
                 long alinan = 0;
                 int okunan;
-                while ((okunan = await stream.ReadAsync(tampon.AsMemory(), ct.Token)) > 0)
+                while ((okunan = await stream.ReadAsync(tampon.AsMemory(), sessizlik.Token)) > 0)
                 {
                     // Each received chunk restarts the silence timer, so a slow but steady
                     // download is never cut by it.
-                    ct.CancelAfter(SessizlikSiniri);
+                    sessizlik.CancelAfter(SessizlikSiniri);
                     alinan += okunan;
                     // The check runs before the chunk is written, so the partial file
                     // never grows past the announced size.

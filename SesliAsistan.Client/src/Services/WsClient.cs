@@ -362,14 +362,14 @@ public sealed class WsClient : IDisposable
     private async Task AracCalistirVeYollaAsync(ToolCall cagri, CancellationToken lifetime)
     {
         // Every ToolCall gets a ToolResult with the same CallId, even when the tool throws.
-        ToolResult dönüş;
+        ToolResult donus;
         try
         {
-            dönüş = await _araclar.CalistirAsync(cagri, lifetime);
+            donus = await _araclar.CalistirAsync(cagri, lifetime);
         }
         catch (Exception ex)
         {
-            dönüş = new ToolResult
+            donus = new ToolResult
             {
                 CallId = cagri.CallId,
                 Ok = false,
@@ -379,7 +379,7 @@ public sealed class WsClient : IDisposable
 
         try
         {
-            await SendAsync(dönüş);
+            await SendAsync(donus);
         }
         catch (Exception)
         {

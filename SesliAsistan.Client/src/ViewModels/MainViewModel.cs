@@ -278,7 +278,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
 
         // The pause between preview passes is clamped to 0–2000 ms; at 0 the loop starts the next
         // pass as soon as the previous one returns.
-        var tampon = TimeSpan.FromMilliseconds(
+        var aralik = TimeSpan.FromMilliseconds(
             Math.Clamp(Settings.PreviewIntervalMs, 0, 2000));
         while (!token.IsCancellationRequested && IsListening)
         {
@@ -304,9 +304,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             catch (OperationCanceledException) { break; }
             catch (Exception) { }
 
-            if (tampon > TimeSpan.Zero)
+            if (aralik > TimeSpan.Zero)
             {
-                try { await Task.Delay(tampon, token); }
+                try { await Task.Delay(aralik, token); }
                 catch (OperationCanceledException) { break; }
             }
         }
