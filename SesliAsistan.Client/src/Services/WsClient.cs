@@ -220,10 +220,10 @@ public sealed class WsClient : IDisposable
                     ClientName = _clientName,
                     Agent = true,
                     DeviceId = _cihazId,
-                    DeviceType = "masaustu",
+                    DeviceType = DeviceTypes.Masaustu,
                     Os = "windows",
                     Version = $"windows-{UygulamaSurumu.Surum}+{UygulamaSurumu.Derleme}",
-                    Features = ["power"]
+                    Features = [AgentFeatures.Power]
                 });
                 // The backoff resets only after the socket connected and Hello went out, so a
                 // server that accepts and then drops at once still waits one full backoff step

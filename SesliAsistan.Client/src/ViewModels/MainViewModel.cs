@@ -513,7 +513,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
     async Task GucKomutunuIsleAsync(PowerCommand komut)
     {
         // Bir kapatma geri sayımı sürerken gelen yeni komut reddedilir.
-        var yenidenBaslat = komut.Action == "restart";
+        var yenidenBaslat = komut.Action == PowerActions.Restart;
         var eylem = yenidenBaslat ? "yeniden başlatma" : "kapatma";
         // Report failures are swallowed so an unreachable server never stops the local countdown
         // or shutdown.
@@ -534,7 +534,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         // set, and the finally block always clears it.
         if (_kapatmaSuruyor)
         {
-            await RaporAsync("failed", "Bilgisayarda zaten bir kapatma geri sayımı sürüyor.");
+            await RaporAsync(PowerReportStatus.Failed, "Bilgisayarda zaten bir kapatma geri sayımı sürüyor.");
             return;
         }
         _kapatmaSuruyor = true;
@@ -549,7 +549,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
                 {
                     // With unsaved documents the command stops here after asking the phone;
                     // nothing is shut down until a new command arrives.
-                    await RaporAsync("needs-confirmation", belgeler: belgeler);
+                    await RaporAsync(PowerReportStatus.NeedsConfirmation, belgeler: belgeler);
                     AddSystem($"Telefondan {eylem} istendi. Kaydedilmemiş belgeler olduğu için "
                         + "telefona soruldu: " + string.Join(", ", belgeler));
                     return;
@@ -559,18 +559,18 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
             // Countdown is clamped to 5–300 seconds; e.g. a requested 2 becomes 5 and 900 becomes
             // 300.
             var saniye = Math.Clamp(komut.CountdownSeconds, 5, 300);
-            await RaporAsync("counting-down", saniye: saniye);
+            await RaporAsync(PowerReportStatus.CountingDown, saniye: saniye);
             AddSystem($"Telefondan {eylem} istendi; {saniye} saniyelik geri sayım başladı.");
             if (!await KapatmaPenceresi.SorAsync(saniye, yenidenBaslat, komut.Test))
             {
-                await RaporAsync("cancelled", "Bilgisayar başındaki kişi iptal etti.");
+                await RaporAsync(PowerReportStatus.Cancelled, "Bilgisayar başındaki kişi iptal etti.");
                 AddSystem($"Telefondan istenen {eylem} bu bilgisayarda iptal edildi.");
                 return;
             }
 
             // The executing report is sent before shutting down, and the 600 ms delay gives it
             // time to go out.
-            await RaporAsync("executing", komut.Test ? "sınama" : null);
+            await RaporAsync(PowerReportStatus.Executing, komut.Test ? "sınama" : null);
 
             // A test command goes through the whole countdown and reports but never calls Kapat.
             if (komut.Test)
@@ -584,7 +584,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         }
         catch (Exception ex)
         {
-            await RaporAsync("failed", ex.Message);
+            await RaporAsync(PowerReportStatus.Failed, ex.Message);
             AddSystem("Bilgisayar kapatılamadı: " + ex.Message);
         }
         finally
