@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Windows;
 using System.Windows.Data;
 
 namespace SesliAsistan.Client.Controls;

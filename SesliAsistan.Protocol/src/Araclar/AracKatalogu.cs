@@ -1,9 +1,6 @@
-namespace SesliAsistan.Protocol.Araclar;
-
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json.Nodes;
+
+namespace SesliAsistan.Protocol.Araclar;
 
 /// <summary>
 /// Agent'ın görünür yetenekleri.
